@@ -293,8 +293,8 @@ namespace Skin2Gif
             {
                 skiFileName = OpenFileDialog1.FileName;
                 DirName(skiFileName);
-                // skiDirName ends with a backslash, so this gives the gifs folder next to the
-                // skin.
+                // skiDirName ends with a directory separator, so this gives the gifs folder next
+                // to the skin.
                 strDir = skiDirName + "gifs";
                 // Later reads and writes use relative names, so they depend on the current folder
                 // being the skin folder.
@@ -347,9 +347,9 @@ namespace Skin2Gif
 		}
 		
 		/// <summary>
-		/// Splits a full path at the last backslash into the folder (kept with its trailing
-		/// backslash) and the skin name. It assumes a four character extension such as ".ski":
-		/// "C:\s\abc.ski" gives "C:\s\" and "abc".
+		/// Splits a full path at the last directory separator into the folder (kept with its
+		/// trailing separator) and the skin name. It assumes a four character extension such as
+		/// ".ski": "C:\s\abc.ski" gives "C:\s\" and "abc".
 		/// </summary>
 		private void DirName(string oStr) 
         {
@@ -357,7 +357,7 @@ namespace Skin2Gif
             int iPos = 0;
             for (int i = 1; i <= l; i++)
             {
-                if (String.CompareOrdinal(oStr.Substring(i - 1, 1), "\\") == 0)
+                if (String.CompareOrdinal(oStr.Substring(i - 1, 1), Path.DirectorySeparatorChar.ToString()) == 0)
                 {
                     iPos = i;
                 }
