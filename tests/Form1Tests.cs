@@ -62,16 +62,27 @@ namespace Skin2Gif.Tests
             });
         }
 
-        // Clicks "Открыть скин" and answers the dialog: "Open" with the path, or "Cancel" for null.
-        static void OpenSkin(Form1 form, string path)
+        // Once a form that fits is open, hands it to act; the caller's next blocking call runs the
+        // message loop that the timer ticks in.
+        static void WhenOpen(Func<Form, bool> fits, Action<Form> act)
         {
             var timer = new System.Windows.Forms.Timer { Interval = 100 };
             timer.Tick += (s, e) =>
             {
-                Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form);
-                if (dialog == null)
+                Form found = Application.OpenForms.Cast<Form>().FirstOrDefault(fits);
+                if (found == null)
                     return;
                 timer.Stop();
+                act(found);
+            };
+            timer.Start();
+        }
+
+        // Clicks "Открыть скин" and answers the dialog: "Open" with the path, or "Cancel" for null.
+        static void OpenSkin(Form1 form, string path)
+        {
+            WhenOpen(f => f != form, dialog =>
+            {
                 Button open = dialog.Controls.OfType<Button>().Single(b => b.Text == "Open");
                 if (path == null)
                 {
@@ -80,10 +91,8 @@ namespace Skin2Gif.Tests
                 }
                 dialog.Controls.OfType<ComboBox>().Single(c => c.Top == open.Top).Text = path;
                 open.PerformClick();
-            };
-            timer.Start();
+            });
             form.MenuItem1.PerformClick();
-            timer.Stop();
         }
 
         string WriteSkin(params string[] lines)
@@ -105,19 +114,13 @@ namespace Skin2Gif.Tests
             bool visible = false;
             OnUiThread(() =>
             {
-                var timer = new System.Windows.Forms.Timer { Interval = 100 };
-                timer.Tick += (s, e) =>
+                WhenOpen(f => f is Form1, form =>
                 {
-                    var form = Application.OpenForms.OfType<Form1>().FirstOrDefault();
-                    if (form == null)
-                        return;
-                    timer.Stop();
                     title = form.Text;
                     visible = form.Visible;
                     menu = string.Join("|", form.Menu.MenuItems.Cast<MenuItem>().Select(m => m.Text));
                     form.Close();
-                };
-                timer.Start();
+                });
                 Form1.Main();
             });
             Assert.True(visible);
