@@ -393,38 +393,45 @@ namespace Skin2Gif
             SrcF2 = new StreamReader(skiFileName);                       
             i = 0;
             ProgressBar.Visible = true; // Пусть будет отображаться прогрессбар
+            ProgressBar.Value = ProgressBar.Minimum;
             lnStr = SrcF2.ReadLine();
             // Делаем не так много делений в progressbar'е
             stepLn = (int) Math.Round(j / 31d);
-            while (!String.IsNullOrEmpty(lnStr))
+            try
             {
-                // Переменные в начале цикла очищаем
-                str2 = "";
-                str3 = "";
-                iPos = 0;
-                fLn = 0;
-                nLn = nLn + 1;
-                // Only lines starting with "5" describe an image; other lines only advance the
-                // progress count. An empty line ends the loop, so entries after a blank line are
-                // never reached.
-                if (String.CompareOrdinal(lnStr.Substring(0, 1), "5") == 0) // Если она начинается с "5"
+                while (!String.IsNullOrEmpty(lnStr))
                 {
-                    i = i + 1;
-                    RetLn(lnStr, ref str2, ref iPos, ref fLn, ref str3);
-                    // Создание gif'а
-                    GifWr(str2, iPos, fLn, str3);
+                    // Переменные в начале цикла очищаем
+                    str2 = "";
+                    str3 = "";
+                    iPos = 0;
+                    fLn = 0;
+                    nLn = nLn + 1;
+                    // Only lines starting with "5" describe an image; other lines only advance the
+                    // progress count. An empty line ends the loop, so entries after a blank line are
+                    // never reached.
+                    if (String.CompareOrdinal(lnStr.Substring(0, 1), "5") == 0) // Если она начинается с "5"
+                    {
+                        i = i + 1;
+                        RetLn(lnStr, ref str2, ref iPos, ref fLn, ref str3);
+                        // Создание gif'а
+                        GifWr(str2, iPos, fLn, str3);
+                    }
+                    // nLn is reset after each step, so a step happens once more than stepLn lines have
+                    // been read.
+                    if ((nLn > stepLn) & (i < j))
+                    {
+                        nLn = 0;
+                        ProgressBar.PerformStep();
+                    }
+                    lnStr = SrcF2.ReadLine();
                 }
-                // nLn is reset after each step, so a step happens once more than stepLn lines have
-                // been read.
-                if ((nLn > stepLn) & (i < j))
-                {
-                    nLn = 0;
-                    ProgressBar.PerformStep();
-                }
-                lnStr = SrcF2.ReadLine();
             }
-            SrcF2.Close(); //
-            // i counts image entries found, including ones skipped by the folder check.
+            finally
+            {
+                SrcF2.Close(); //
+            }
+            // i counts image entries found, including ones skipped in GifWr.
             StatusBar.Text = "==> " + Conversion.Str(i) + " файлов извлечено.";
         }
         
@@ -482,8 +489,9 @@ namespace Skin2Gif
 
             DtaFl = skiFile + sdn + ".dat"; //Имя исходного файла
             // The data file name comes from the skin text, so entries whose name leads outside the
-            // current folder (the skin folder after ChDir) are skipped silently.
-            if (!IsInsideFolder(".", DtaFl))
+            // current folder (the skin folder after ChDir) are skipped silently, as are entries
+            // whose data file is missing (Binary mode would create it empty).
+            if (!IsInsideFolder(".", DtaFl) || !File.Exists(DtaFl))
                 return;
                        
             // Чтение исходного файла в переменную ChrFl
@@ -501,7 +509,7 @@ namespace Skin2Gif
             
 
             // Определяем, что же читали, gif или jpeg
-            if (String.CompareOrdinal(Strings.Left(ChrFl, 5), "GIF89") == 0)
+            if (String.CompareOrdinal(Strings.Left(ChrFl, 4), "GIF8") == 0) // GIF87a и GIF89a
             {
                 str = "gifs/" + strG + ".gif"; // Имя результирующего gif файла
             }

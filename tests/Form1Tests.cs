@@ -144,7 +144,7 @@ namespace Skin2Gif.Tests
         [Fact]
         public void OpenSkinExtractsEveryImageByteForByte()
         {
-            byte[] gif = Block("GIF89a", 0), jpg = Block("\xFF\xD8\xFF\xE0", 0x5A), second = Block("GIF89a", 0xA5);
+            byte[] gif = Block("GIF89a", 0), jpg = Block("\xFF\xD8\xFF\xE0", 0x5A), second = Block("GIF87a", 0xA5);
             File.WriteAllBytes(Path.Combine(skinDir, "abc.dat"), gif.Concat(jpg).ToArray());
             File.WriteAllBytes(Path.Combine(skinDir, "abc2.dat"), new byte[] { 1, 2, 3, 4, 5, 6, 7 }.Concat(second).ToArray());
             string skin = WriteSkin(
@@ -157,6 +157,11 @@ namespace Skin2Gif.Tests
             {
                 OpenSkin(form, skin);
                 Assert.Equal("==>  3 файлов извлечено.", form.StatusBar.Text);
+                // A second skin in the same window starts its progress bar again.
+                int progress = form.ProgressBar.Value;
+                Directory.Delete(gifs, true);
+                OpenSkin(form, skin);
+                Assert.Equal(progress, form.ProgressBar.Value);
             });
 
             Assert.Equal(gif, File.ReadAllBytes(Path.Combine(gifs, "pic.gif")));
@@ -201,6 +206,17 @@ namespace Skin2Gif.Tests
         }
 
         [Fact]
+        public void FailedExtractionReleasesTheSkin()
+        {
+            string skin = WriteSkin("5 pic zero 10 0");
+
+            WithForm(form => Assert.Throws<InvalidCastException>(() => OpenSkin(form, skin)));
+
+            // Only a closed reader lets the skin be opened alone again.
+            using (new FileStream(skin, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
+        }
+
+        [Fact]
         public void EntriesLeadingOutsideTheFoldersAreSkipped()
         {
             File.WriteAllBytes(Path.Combine(skinDir, "abc.dat"), Block("GIF89a", 0));
@@ -210,12 +226,15 @@ namespace Skin2Gif.Tests
             string skin = WriteSkin(
                 "5 ../x 0 10 0",
                 "5 y 0 10 /../../out",
-                "5 ok 0 10 0");
+                "5 ok 0 10 0",
+                "5 lost 0 10 9");
 
             WithForm(form => OpenSkin(form, skin));
 
             Assert.False(File.Exists(Path.Combine(skinDir, "x.gif")));
             Assert.Equal(new[] { Path.Combine(gifs, "ok.gif") }, Directory.GetFiles(gifs));
+            // A missing data file is neither created nor extracted.
+            Assert.False(File.Exists(Path.Combine(skinDir, "abc9.dat")));
         }
     }
 }
