@@ -368,12 +368,12 @@ namespace Skin2Gif
         
         private void Razbor()
         {
-            int fLn;
+            int fln;
             StreamReader SrcF2 = new StreamReader(skiFileName);
             int i;
             // Поиск gif'ов ("5 МММ1    ...") идет по строчкам.
-            string str2, str3;
-            int iPos;
+            string strG, sdn;
+            int ofs;
             int j = 0;
             int nLn = 0;
             int stepLn;
@@ -402,10 +402,10 @@ namespace Skin2Gif
                 while (!String.IsNullOrEmpty(lnStr))
                 {
                     // Переменные в начале цикла очищаем
-                    str2 = "";
-                    str3 = "";
-                    iPos = 0;
-                    fLn = 0;
+                    strG = "";
+                    sdn = "";
+                    ofs = 0;
+                    fln = 0;
                     nLn = nLn + 1;
                     // Only lines starting with "5" describe an image; other lines only advance the
                     // progress count. An empty line ends the loop, so entries after a blank line are
@@ -413,9 +413,9 @@ namespace Skin2Gif
                     if (String.CompareOrdinal(lnStr.Substring(0, 1), "5") == 0) // Если она начинается с "5"
                     {
                         i = i + 1;
-                        RetLn(lnStr, ref str2, ref iPos, ref fLn, ref str3);
+                        RetLn(lnStr, ref strG, ref ofs, ref fln, ref sdn);
                         // Создание gif'а
-                        GifWr(str2, iPos, fLn, str3);
+                        GifWr(strG, ofs, fln, sdn);
                     }
                     // nLn is reset after each step, so a step happens once more than stepLn lines have
                     // been read.
