@@ -435,39 +435,42 @@ namespace Skin2Gif
             StatusBar.Text = "==> " + Conversion.Str(i) + " файлов извлечено.";
         }
         
+        // Each "5" line is split on spaces into fields: 1 is the image name, 2 the zero-based
+        // offset (stored +1 because Seek is one-based), 3 the byte length, 4 the data file
+        // suffix. A space at position 1 or 2 restarts at field 1, so the name field starts
+        // fresh even if the line begins "5 ".
         private void RetLn(string strL, ref string strG, ref int ofs, ref int fln, ref string sdn)
         {
             int l, i;
-            int p1ln = 0;
-            string chrP1 = null;
+            int nBlk = 0;
+            string blkStr = null;
             for (i = 1, l = strL.Length; i <= l; i++)
             {
-            	string tchrP2 = strL.Substring(i - 1, 1);
-                if (String.CompareOrdinal(tchrP2, " ") == 0)
+                if (String.CompareOrdinal(strL.Substring(i - 1, 1), " ") == 0)
                 {
-                    chrP1 = ""; 
+                    blkStr = ""; 
                     if (i < 3) 
-                        p1ln = 1; 
-                    else p1ln = p1ln + 1; // Определение номера блока
+                        nBlk = 1; 
+                    else nBlk = nBlk + 1; // Определение номера блока
                 }                                                                
-                if (p1ln == 1) 
+                if (nBlk == 1) 
                     strG = Strings.Trim(strG + strL.Substring(i - 1, 1)); // Это будет имя gif'а
                 else 
-                    if (p1ln == 2)
+                    if (nBlk == 2)
                     {
-                        chrP1 = Strings.Trim(chrP1 + strL.Substring(i - 1, 1));
-                        if (chrP1.Length > 0) 
-                            ofs = Conversions.ToInteger(chrP1) + 1; // Начало блока данных
+                        blkStr = Strings.Trim(blkStr + strL.Substring(i - 1, 1));
+                        if (blkStr.Length > 0) 
+                            ofs = Conversions.ToInteger(blkStr) + 1; // Начало блока данных
                     }
                     else
-                        if (p1ln == 3)
+                        if (nBlk == 3)
                         {
-                            chrP1 = Strings.Trim(chrP1 + strL.Substring(i - 1, 1));
-                            if (chrP1.Length != 0) 
-                                fln = Conversions.ToInteger(chrP1); // Длина блока данных
+                            blkStr = Strings.Trim(blkStr + strL.Substring(i - 1, 1));
+                            if (blkStr.Length != 0) 
+                                fln = Conversions.ToInteger(blkStr); // Длина блока данных
                         }
                         else
-                            if (p1ln == 4) 
+                            if (nBlk == 4) 
                                 sdn = Strings.Trim(sdn + strL.Substring(i - 1, 1));// Суффикс скина                
             }
         }
@@ -500,10 +503,6 @@ namespace Skin2Gif
             // starting at the one-based position from Seek.
             FileSystem.FileOpen(fNum, DtaFl, OpenMode.Binary, OpenAccess.Read, OpenShare.Default, fln);
             FileSystem.Seek(fNum, ofs);
-            // Each "5" line is split on spaces into fields: 1 is the image name, 2 the zero-based
-            // offset (stored +1 because Seek is one-based), 3 the byte length, 4 the data file
-            // suffix. A space at position 1 or 2 restarts at field 1, so the name field starts
-            // fresh even if the line begins "5 ".
             FileSystem.FileGet(fNum, ref ChrFl, -1, false);
             FileSystem.FileClose(fNum);
             
