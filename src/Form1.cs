@@ -84,18 +84,10 @@ namespace Skin2Gif
 			{
 				return _MainMenu1;
 			}
-			// Each setter moves its event handler from the old control to the new one, so
-			// replacing a control never leaves two handlers attached.
 			[MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
 			set
 			{
-				if ( ! ( _MainMenu1 == null))
-				{
-				}
 				_MainMenu1 = value;
-				if ( ! ( _MainMenu1 == null))
-				{
-				}
 			}
 		}
 		
@@ -105,6 +97,8 @@ namespace Skin2Gif
 			{
 				return _MenuItem1;
 			}
+			// Each setter moves its event handler from the old control to the new one, so
+			// replacing a control never leaves two handlers attached.
 			[MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
 			set
 			{
@@ -171,13 +165,7 @@ namespace Skin2Gif
 			[MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
 			set
 			{
-				if ( ! ( _StatusBar == null))
-				{
-				}
 				_StatusBar = value;
-				if ( ! ( _StatusBar == null))
-				{
-				}
 			}
 		}
 		
