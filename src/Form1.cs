@@ -301,7 +301,7 @@ namespace Skin2Gif
                     // it and nothing is extracted, so earlier output is never overwritten.
                     FileSystem.MkDir(strDir);
                 }
-                catch (System.Exception excep)
+                catch (System.Exception)
                 {
                     sln = "Удалите сущестующий каталог gifs, и повторите.";
                     TextBox1.Text = sln;
@@ -417,7 +417,7 @@ namespace Skin2Gif
             }
             finally
             {
-                SrcF2.Close(); //
+                SrcF2.Close();
             }
             // i counts image entries found, including ones skipped in GifWr.
             StatusBar.Text = "==> " + Conversion.Str(i) + " файлов извлечено.";
@@ -470,8 +470,7 @@ namespace Skin2Gif
             int fNum;
             
             // Создаем строку нужной длины и читаем в нее данные
-            char[] c = new char[fln];
-            ChrFl = new string(c); 
+            ChrFl = new string(new char[fln]);
             
             // A suffix of "0" means the data sits in the plain skin name .dat file. Example: skin
             // "abc" with suffix "2" reads "abc2.dat", with "0" it reads "abc.dat".
